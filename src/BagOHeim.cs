@@ -335,7 +335,7 @@ namespace BagOHeim
                     {
                         // An open pack is written through its live inventory; saving the stored
                         // data here would compete with the view that is editing it.
-                        open.Changed(changed: false, roundPositions: false);
+                        open.Changed();
                     }
                     else
                     {
@@ -350,7 +350,7 @@ namespace BagOHeim
                 _frame = -1;
                 // Raising Changed on the player's inventory lets listeners such as the crafting UI
                 // recount after the packs were drawn from.
-                player.GetInventory().Changed(changed: false, roundPositions: false);
+                player.GetInventory().Changed();
             }
             return taken;
         }

@@ -213,7 +213,7 @@ namespace BagOHeim
 
             // The refill key is ignored while typing in chat, the console, a text box, a menu or
             // the pack panel, so typing that letter does not start a refill.
-            if (!IsTyping() && RefillKey.Value.IsDown()) Refill.AllCarried(player, onlyMissing: false);
+            if (!IsTyping() && RefillKey.Value.IsDown()) Refill.AllCarried(player, quiet: false);
 
             if (AutoRefill.Value && Time.time >= _nextAutoCheck)
             {
@@ -221,9 +221,8 @@ namespace BagOHeim
                 // holds even when the lookup is slow.
                 _nextAutoCheck = Time.time + AutoRefillCheckSeconds;
                 var inBase = BaseArea.For(player.transform.position).IsValid;
-                // onlyMissing: true on entry tops up only what is missing, where the key does a
-                // full refill.
-                if (inBase && !_wasInBase) Refill.AllCarried(player, onlyMissing: true);
+                // The refill on entry keeps quiet, where the key says how it went.
+                if (inBase && !_wasInBase) Refill.AllCarried(player, quiet: true);
                 _wasInBase = inBase;
             }
         }
