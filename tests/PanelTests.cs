@@ -23,6 +23,9 @@ namespace BagOHeim.Tests
             play.Do("type Name  ");
             Assert.Equal("Bag O' Stuff", pack.Name);
             Assert.False(bag.m_customData.ContainsKey("BOH.Name"));
+            // The refill key is left alone while a field of the panel has the focus.
+            GameObject.Find("Name").GetComponent<UnityEngine.UI.InputField>().ActivateInputField();
+            Assert.DoesNotContain("[Center]", play.Do("key K"));
         }
 
         [Fact]
