@@ -228,7 +228,6 @@ namespace UnityEngine
 
         public static void RunFrame(float seconds)
         {
-            Time.deltaTime = seconds;
             Time.time += seconds;
             Time.frameCount++;
             List<MonoBehaviour> behaviours = GameObject.Scene.Where(g => g.activeInHierarchy)
@@ -253,11 +252,10 @@ namespace UnityEngine
     public static class Time
     {
         public static float time;
-        public static float deltaTime;
         public static int frameCount;
     }
 
-    public enum KeyCode { None, Escape, Return, Space, E, K, LeftShift, LeftControl }
+    public enum KeyCode { None, K }
 
     public static class Input
     {
