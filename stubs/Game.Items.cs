@@ -86,8 +86,6 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel;
-        public bool m_recover = true;
     }
 }
 

@@ -42,15 +42,13 @@ namespace Jotunn.Configs
     {
         public string Item;
         public int Amount;
-        public int AmountPerLevel;
-        public bool Recover;
 
+        // Nothing in this world upgrades an item or breaks one down, so the per-level amount and
+        // what is recovered are not kept.
         public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false)
         {
             Item = item;
             Amount = amount;
-            AmountPerLevel = amountPerLevel;
-            Recover = recover;
         }
     }
 }
@@ -95,9 +93,7 @@ namespace Jotunn.Entities
                 m_resources = itemConfig.Requirements.Select(r => new Piece.Requirement
                 {
                     m_resItem = Managers.PrefabManager.Instance.GetPrefab(r.Item)?.GetComponent<ItemDrop>(),
-                    m_amount = r.Amount,
-                    m_amountPerLevel = r.AmountPerLevel,
-                    m_recover = r.Recover
+                    m_amount = r.Amount
                 }).ToArray()
             };
         }
