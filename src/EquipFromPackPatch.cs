@@ -93,12 +93,15 @@ namespace BagOHeim
                 return;
             }
 
-            // The returned clone carries the whole original stack, so only the moved amount is
-            // taken back out of the player's inventory.
+            // Only what is taken back out of the player's inventory returns to the pack: the rest of
+            // a larger stack never left it, and units merged into another stack stay there.
             if (original != null)
             {
-                inventory.RemoveItem(original, moveAmount);
-                pack.AddItem(item.Clone());
+                int taken = Mathf.Min(original.m_stack, moveAmount);
+                inventory.RemoveItem(original, taken);
+                ItemDrop.ItemData back = item.Clone();
+                back.m_stack = taken;
+                pack.AddItem(back);
                 inventory.Changed();
             }
             player.Message(MessageHud.MessageType.Center, "Can't equip that right now");

@@ -239,9 +239,12 @@ namespace BagOHeim
                 // A bag of the wrong size is not cached, so every call tries loading it again.
                 if (texture.width != Size || texture.height != Size)
                 {
+                    UnityEngine.Object.Destroy(texture);
                     return null;
                 }
-                return _bag = texture.GetPixels();
+                _bag = texture.GetPixels();
+                UnityEngine.Object.Destroy(texture);
+                return _bag;
             }
         }
 

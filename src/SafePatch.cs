@@ -20,7 +20,7 @@ namespace BagOHeim
                 try
                 {
                     // Patches this one type, so an exception stops only its patches.
-                    harmony.PatchAll(type);
+                    harmony.CreateClassProcessor(type).Patch();
                 }
                 catch (Exception e)
                 {

@@ -1,4 +1,5 @@
 using System.Linq;
+using HarmonyLib;
 using Xunit;
 
 namespace BagOHeim.Tests
@@ -86,6 +87,32 @@ namespace BagOHeim.Tests
             Assert.True(play.Carried.m_inventory.Single(i => i.m_dropPrefab.name == "Bow").m_equipped);
             Assert.Empty(PackView.OpenInventory.m_inventory);
         }
+
+        [Fact]
+        public void Gear_the_game_will_not_equip_goes_back_to_the_pack_with_none_lost_or_doubled()
+        {
+            using var play = new Play();
+            play.Craft("BOH_Backpack");
+            play.Do("spawn ArrowWood 100", "spawn ArrowWood 80", "use inv:0,0", "drag inv:1,0 open:0,0");
+            // more than the 100 a stack holds, as a pack may hold
+            PackView.OpenInventory.m_inventory[0].m_stack = 150;
+            var harmony = new Harmony("BagOHeim.Tests.RefuseEquip");
+            harmony.Patch(AccessTools.Method(typeof(Humanoid), nameof(Humanoid.UseItem)),
+                new HarmonyMethod(typeof(PackTests), nameof(RefuseEquip)));
+            try
+            {
+                play.Do("use open:0,0");
+            }
+            finally
+            {
+                harmony.UnpatchAll(harmony.Id);
+            }
+            // 100 moved out: 20 topped up the player's 80 and stay, the other 80 went back
+            Assert.Equal((100, 130), (Pack.Count(play.Carried, "ArrowWood"), Pack.Count(PackView.OpenInventory, "ArrowWood")));
+        }
+
+        // the game refusing to put gear on (mid-attack, say), while the pack's own right-click goes on
+        private static bool RefuseEquip(Inventory inventory) => inventory == PackView.OpenInventory;
 
         [Fact]
         public void Stack_all_is_hidden_and_skipped_for_an_open_pack_whose_container_is_never_in_use()
