@@ -205,7 +205,7 @@ namespace BagOHeim
                 return Read(open);
             }
 
-            packItem.m_customData.TryGetValue("BOH.Items", out string data);
+            packItem.m_customData.TryGetValue(Pack.ItemsKey, out string data);
             data = data ?? "";
             // Compares the stored string rather than the pack's identity alone, so any change to
             // the saved contents invalidates the entry.

@@ -304,7 +304,7 @@ namespace BagOHeim
                     int bagWood = BagOHeimPlugin.PortalBagWood.Value;
                     if (bagWood > 0)
                     {
-                        portalTargets.Add(new PackTarget { Prefab = "Wood", Amount = bagWood });
+                        portalTargets.Add(new PackTarget { Prefab = PackKinds.WorkbenchWood, Amount = bagWood });
                     }
                     return portalTargets;
                 }
