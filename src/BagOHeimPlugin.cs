@@ -143,7 +143,7 @@ namespace BagOHeim
             PrefabManager.OnVanillaPrefabsAvailable -= AddPacks;
             foreach (var kind in PackKinds.All)
             {
-                var config = new CustomItem(kind.Prefab, BasePrefab, new ItemConfig
+                var customItem = new CustomItem(kind.Prefab, BasePrefab, new ItemConfig
                 {
                     Name = kind.Label,
                     Description = kind.Description,
@@ -153,12 +153,12 @@ namespace BagOHeim
                         .ToArray(),
                     Icons = PackIcon(kind.IconPrefab)
                 });
-                var def = config.ItemDrop;
+                var drop = customItem.ItemDrop;
                 // A pack whose base item could not be cloned is skipped and logged, and the other
                 // kinds are still added.
-                if (def == null) { Log.LogError("Could not create " + kind.Label + "."); continue; }
+                if (drop == null) { Log.LogError("Could not create " + kind.Label + "."); continue; }
 
-                var shared = def.m_itemData.m_shared;
+                var shared = drop.m_itemData.m_shared;
                 shared.m_itemType = ItemDrop.ItemData.ItemType.Misc;
                 // A stack size of 1 keeps every pack its own inventory item, since each one
                 // carries its own contents and settings.
@@ -168,7 +168,7 @@ namespace BagOHeim
                 shared.m_teleportable = true;                             // ...and goes with you through a portal
                 shared.m_value = 0;
 
-                ItemManager.Instance.AddItem(config);
+                ItemManager.Instance.AddItem(customItem);
             }
             // Runs after every kind has been built, because each icon composition may have used
             // the copies being released here.

@@ -116,14 +116,14 @@ namespace BagOHeim
 
                 // the icon-only style starts from a transparent ground, the other from the bag
                 bool iconOnly = BagOHeimPlugin.IconStyle.Value == PackIconStyle.IconOnly;
-                Color[] px = iconOnly
+                Color[] pixels = iconOnly
                     ? new Color[Size * Size]
                     : (Color[])bag.Clone();
 
                 // the fit: the icon scaled to its box, centred on its spot
                 int box = iconOnly ? IconOnlyBox : PatchBox;
                 float border = iconOnly ? IconOnlyBorder : PatchBorder;
-                int cx = iconOnly ? PatchCenterX : PatchCenterX, cy = iconOnly ? PatchCenterX : PatchCenterY;
+                int cx = iconOnly ? Size / 2 : PatchCenterX, cy = iconOnly ? Size / 2 : PatchCenterY;
 
                 // Fits the longer side into the box and keeps the aspect ratio; a 64x32 icon in
                 // the 92 box becomes 92x46.
@@ -146,8 +146,8 @@ namespace BagOHeim
                 for (int v = -reach; v < fh + reach; v++)
                     for (int u = -reach; u < fw + reach; u++)
                     {
-                        int px0 = left + u, py = bottom + v;
-                        if (px0 < 0 || px0 >= Size || py < 0 || py >= Size)
+                        int px = left + u, py = bottom + v;
+                        if (px < 0 || px >= Size || py < 0 || py >= Size)
                         {
                             continue;
                         }
@@ -160,24 +160,24 @@ namespace BagOHeim
                         {
                             continue;
                         }
-                        px[py * Size + px0] = Over(new Color(1f, 1f, 1f, a), px[py * Size + px0]);
+                        pixels[py * Size + px] = Over(new Color(1f, 1f, 1f, a), pixels[py * Size + px]);
                     }
                 // The icon is drawn after the outline so the outline stays underneath it.
                 for (int v = 0; v < fh; v++)
                     for (int u = 0; u < fw; u++)
-                        {
-                        int px0 = left + u, py = bottom + v;
-                        if (px0 < 0 || px0 >= Size || py < 0 || py >= Size)
+                    {
+                        int px = left + u, py = bottom + v;
+                        if (px < 0 || px >= Size || py < 0 || py >= Size)
                         {
                             continue;
                         }
-                        px[py * Size + px0] = Over(fit[v * fw + u], px[py * Size + px0]);
+                        pixels[py * Size + px] = Over(fit[v * fw + u], pixels[py * Size + px]);
                     }
 
                 // Mipmaps with trilinear filtering keep the 256 texture smooth at small inventory
                 // sizes.
                 Texture2D output = new Texture2D(Size, Size, TextureFormat.RGBA32, true);
-                output.SetPixels(px);
+                output.SetPixels(pixels);
                 output.filterMode = FilterMode.Trilinear;
                 output.wrapMode = TextureWrapMode.Clamp;
                 output.Apply(true);

@@ -117,12 +117,12 @@ namespace BagOHeim
 
                 // Counts against the full deficit, so items cut off by room are reported too.
                 // Example: deficit 30, room 20, 20 taken gives "10 ... (no room)".
-                int short_ = deficit - take;
-                if (short_ > 0)
+                int shortfall = deficit - take;
+                if (shortfall > 0)
                 {
                     missing.Add(room < deficit
-                        ? $"{short_} {Name(shared)} (no room)"
-                        : $"{short_} {Name(shared)}");
+                        ? $"{shortfall} {Name(shared)} (no room)"
+                        : $"{shortfall} {Name(shared)}");
                 }
             }
 
