@@ -7,12 +7,10 @@ namespace BagOHeim
         Plain,
     }
 
-    // Which of our containers a pack behaves as.
+    // Which of our containers a pack behaves as. Numeric values follow declaration order, so an
+    // insertion shifts every later member.
     public enum PackKind
     {
-        /// <summary>
-        /// Numeric values follow declaration order, so an insertion shifts every later member.
-        /// </summary>
         Potions,
         Lunchbox,
         Quiver,

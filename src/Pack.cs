@@ -8,10 +8,6 @@ namespace BagOHeim
     /// <summary>One entry of a pack's target list: a prefab and how many of it.</summary>
     internal class PackTarget
     {
-        /// <summary>
-        /// A pack's view holds no state of its own apart from Unreadable; every setting is read and
-        /// written through the item's custom data on each access.
-        /// </summary>
         public string Prefab;
         public int Amount;
     }
@@ -23,6 +19,8 @@ namespace BagOHeim
     /// </summary>
     internal class Pack
     {
+        // A pack's view holds no state of its own apart from Unreadable; every setting is read and
+        // written through the item's custom data on each access.
         internal const string ItemsKey = "BOH.Items";
         private const string TargetsKey = "BOH.Targets";
 
