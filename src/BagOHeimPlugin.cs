@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine.UI;
-using Object = UnityEngine.Object;
 
 namespace BagOHeim
 {
